@@ -52,7 +52,7 @@ namespace FTD2XX_NET
         public int Cover = 1;
         public bool Lamp;
         public int Brightness;
-        public TimeSpan TravelTime = TimeSpan.FromMilliseconds(150);
+        public TimeSpan TravelTime = TimeSpan.FromMilliseconds(300);
 
         private string pending = string.Empty;
         private int target;

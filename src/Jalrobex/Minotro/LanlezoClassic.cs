@@ -180,11 +180,11 @@ namespace Jalrobex.Minotro
 
         /// <summary>
         /// The lock keeps one send and its reply together, so two threads cannot interleave on the
-        /// shared port. If the write fails, the result is still true.
+        /// shared port. If the write fails, the result is false.
         /// </summary>
         protected override bool SendAndGetResponse(string cmd)
         {
-            var retVal = true;
+            var retVal = false;
 
             lock (lockobj)
             {
