@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using FTD2XX_NET;
 using Xunit;
 
@@ -21,6 +22,12 @@ namespace FlatFieldTests
         {
             FTDI.Devices.Add(device);
             return device;
+        }
+
+        protected static void WaitWhileMoving(Func<bool> moving)
+        {
+            for (int i = 0; i < 100 && moving(); i++)
+                Thread.Sleep(20);
         }
 
         public virtual void Dispose()

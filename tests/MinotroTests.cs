@@ -23,12 +23,6 @@ namespace FlatFieldTests
             return flatFielder;
         }
 
-        internal static void WaitWhileMoving(Func<bool> moving)
-        {
-            for (int i = 0; i < 100 && moving(); i++)
-                Thread.Sleep(20);
-        }
-
         public override void Dispose()
         {
             flatFielder?.Dispose();

@@ -159,7 +159,7 @@ namespace RalvaLix
         // Used to check for Flip Flat -----------------------------------
         public FTDI.FT_STATUS popAADevListUsing(bool ping)
         {
-            return FlatFieldProvider.popFTDevList();
+            return FlatFieldProvider.FindFlatFieldDevices(ping);
         }
 
         public bool OpenCover()
@@ -215,11 +215,13 @@ namespace RalvaLix
             // populated AaDevices order.
             popFTDevList();   // Populate the device list with product serial number
 
-            // An index outside the list leaves flatFielder unchanged. This overload returns false
-            // on every path, even when a device was selected.
+            // An index outside the list leaves flatFielder unchanged and returns false; otherwise
+            // the selected device is connected and the result says whether it is.
             if (listIndex >= 0 && listIndex < AaDevices.Count)
             {
                 flatFielder = FlatFieldProvider.GetFlatFielder(AaDevices[listIndex]);
+                flatFielder.Connected = true;
+                returnStatus = flatFielder.Connected;
             }                
             return returnStatus;
         }

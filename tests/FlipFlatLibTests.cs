@@ -1,0 +1,115 @@
+using FTD2XX_NET;
+using RalvaLix;
+using Xunit;
+
+namespace FlatFieldTests
+{
+    public class FlipFlatLibTests : BusTest
+    {
+        private readonly FlipFlatLib lib = new FlipFlatLib();
+
+        [Fact]
+        public void WrapperFindsAndConnectsAPanel()
+        {
+            Plug(new SimulatedPanel("FF1", "COM3"));
+            Plug(new SimulatedDevice("UART", "COM5"));
+
+            Assert.Equal(FTDI.FT_STATUS.FT_OK, lib.popAADevListUsing(false));
+            var found = Assert.Single(lib.AaDevices);
+            Assert.Equal("COM3 99 0", $"{found.ComPort} {found.AAProdIDNum} {found.DevIndex}");
+
+            Assert.True(lib.ConnectOnPort("COM3"));
+            Assert.True(lib.isFFHere());
+            Assert.Equal("COM3", lib.FfComPortName);
+            Assert.Equal(0, lib.DevIndex);
+            Assert.Equal("99", lib.ProdIDNum);
+            Assert.True(lib.Disconnect());
+            Assert.False(lib.isFFHere());
+
+            Assert.True(lib.ConnectOnPort(0));
+            Assert.True(lib.isFFHere());
+            lib.Disconnect();
+        }
+
+        [Fact]
+        public void WrapperControlsASerialPanel()
+        {
+            var panel = Plug(new SimulatedPanel("FF1", "COM3"));
+            Assert.True(lib.ConnectOnPort("COM3"));
+
+            Assert.True(lib.IsCoverClosed);
+            Assert.True(lib.OpenCover());
+            Assert.True(lib.IsCoverMoving);
+            Assert.True(lib.Halt());
+            Assert.False(lib.IsCoverMoving);
+            Assert.True(lib.Resume());
+            WaitWhileMoving(() => lib.IsCoverMoving);
+            Assert.True(lib.IsCoverOpen);
+            Assert.True(lib.CloseCover());
+            WaitWhileMoving(() => lib.IsCoverMoving);
+            Assert.True(lib.IsCoverClosed);
+            Assert.False(lib.IsTimeout);
+            panel.Cover = 3;
+            Assert.True(lib.IsTimeout);
+
+            Assert.True(lib.TurnLightOn());
+            Assert.True(lib.IsLightOn);
+            lib.Brightness = 99;
+            Assert.Equal(99, lib.Brightness);
+            Assert.True(lib.TurnLightOff());
+            Assert.False(lib.IsLightOn);
+            Assert.Equal("512", lib.FwVersion);
+            lib.Disconnect();
+        }
+
+        [Fact]
+        public void WrapperControlsADmxPanel()
+        {
+            var panel = Plug(new SimulatedDmxPanel("XL2", "COM4"));
+            Assert.True(lib.ConnectOnPort("COM4"));
+
+            Assert.True(lib.OpenCover());
+            Assert.True(lib.Halt());
+            Assert.True(lib.Resume());
+            Assert.True(lib.CloseCover());
+            Assert.True(lib.IsCoverClosed);
+            Assert.False(lib.IsCoverOpen || lib.IsCoverMoving || lib.IsTimeout);
+
+            Assert.True(lib.TurnLightOn());
+            lib.Brightness = 180;
+            Assert.Equal(180, panel.Level);
+            Assert.True(lib.IsLightOn);
+            Assert.Equal(180, lib.Brightness);
+            Assert.True(lib.TurnLightOff());
+            Assert.Equal(0, panel.Level);
+            Assert.False(lib.IsLightOn);
+            Assert.Equal("1.0.0", lib.FwVersion);
+            Assert.Equal("20", lib.ProdIDNum);
+            lib.Disconnect();
+        }
+
+        [Theory]
+        [InlineData("3")]
+        [InlineData("com3")]
+        [InlineData("COM3")]
+        public void ConnectOnPortTakesTheNumberOrTheName(string port)
+        {
+            Plug(new SimulatedPanel("FF4", "COM4"));
+            Plug(new SimulatedPanel("FF3", "COM3"));
+
+            Assert.True(lib.ConnectOnPort(port));
+            Assert.Equal("COM3", lib.FfComPortName);
+            lib.Disconnect();
+        }
+
+        [Fact]
+        public void ConnectOnPortWithoutAPanelFails()
+        {
+            Plug(new SimulatedPanel("FF3", "COM3"));
+            Plug(new SimulatedDevice("UART", "COM5"));
+
+            Assert.False(lib.ConnectOnPort("COM5"));
+            Assert.False(lib.ConnectOnPort(7));
+        }
+    }
+}
