@@ -85,6 +85,9 @@ namespace RalvaLix
                 findPortTimer.Enabled = false;
                 rxdDataTimer.Enabled = false;
                 rxdDataTimer.Elapsed += new ElapsedEventHandler(rxdDataTimer_Tick);
+                serialPort1.DataReceived += new SerialDataReceivedEventHandler(serialPort1_DataReceived);
+                serialPort1.ErrorReceived += new SerialErrorReceivedEventHandler(serialPort1_ErrorReceived);
+                initSerialPort();
 
                 aALibVersion = string.Format("Version {0}", Assembly.GetExecutingAssembly().GetName().Version.ToString());
 
@@ -498,7 +501,7 @@ namespace RalvaLix
         /// <summary>
         /// Maps 0..255 onto the dimmer's 0..1000 scale. 0 is off and 255 is full (1000). Values
         /// 1..254 are mapped linearly into 350..800. For example, 1 gives 350, 254 gives 800 and
-        /// 128 gives 575.
+        /// 128 gives 576.
         /// </summary>
         public bool TurnOn_XL()  //  Must account for EL Dimmer's ZERO values 
         {
@@ -861,6 +864,9 @@ namespace RalvaLix
                                 prodIDNum = stateVal;
                         break;
                     case "H":
+                        //return only * crlf
+                        break;
+                    case "R":
                         //return only * crlf
                         break;
                     case "J":
