@@ -51,28 +51,7 @@ namespace FlatFieldTests
             var panel = Plug(new SimulatedPanel("FF1", "COM3"));
             Assert.True(lib.ConnectOnPort("3"));
 
-            Assert.True(lib.IsCoverClosed);
-            Assert.True(lib.OpenCover());
-            Assert.True(lib.IsCoverMoving);
-            Assert.True(lib.Halt());
-            Assert.False(lib.IsCoverMoving);
-            Assert.True(lib.Resume());
-            WaitWhileMoving(() => lib.IsCoverMoving);
-            Assert.True(lib.IsCoverOpen);
-            Assert.True(lib.CloseCover());
-            WaitWhileMoving(() => lib.IsCoverMoving);
-            Assert.True(lib.IsCoverClosed);
-            Assert.False(lib.IsTimeout);
-            panel.Cover = 3;
-            Assert.True(lib.IsTimeout);
-
-            Assert.True(lib.TurnLightOn());
-            Assert.True(lib.IsLightOn);
-            lib.Brightness = 42;
-            Assert.Equal(42, panel.Brightness);
-            Assert.Equal(42, lib.Brightness);
-            Assert.True(lib.TurnLightOff());
-            Assert.False(lib.IsLightOn);
+            DriveSerialPanel(lib, panel);
 
             // The dots go in once, however often the version is read.
             Assert.Equal("5.1.2", lib.FwVersion);

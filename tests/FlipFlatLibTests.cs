@@ -37,27 +37,7 @@ namespace FlatFieldTests
             var panel = Plug(new SimulatedPanel("FF1", "COM3"));
             Assert.True(lib.ConnectOnPort("COM3"));
 
-            Assert.True(lib.IsCoverClosed);
-            Assert.True(lib.OpenCover());
-            Assert.True(lib.IsCoverMoving);
-            Assert.True(lib.Halt());
-            Assert.False(lib.IsCoverMoving);
-            Assert.True(lib.Resume());
-            WaitWhileMoving(() => lib.IsCoverMoving);
-            Assert.True(lib.IsCoverOpen);
-            Assert.True(lib.CloseCover());
-            WaitWhileMoving(() => lib.IsCoverMoving);
-            Assert.True(lib.IsCoverClosed);
-            Assert.False(lib.IsTimeout);
-            panel.Cover = 3;
-            Assert.True(lib.IsTimeout);
-
-            Assert.True(lib.TurnLightOn());
-            Assert.True(lib.IsLightOn);
-            lib.Brightness = 99;
-            Assert.Equal(99, lib.Brightness);
-            Assert.True(lib.TurnLightOff());
-            Assert.False(lib.IsLightOn);
+            DriveSerialPanel(lib, panel);
             Assert.Equal("512", lib.FwVersion);
             lib.Disconnect();
         }

@@ -65,7 +65,7 @@ namespace FTD2XX_NET
             ProductCode = productCode;
         }
 
-        public bool Moving => moving.IsRunning;
+        private bool Moving => moving.IsRunning;
 
         internal override void Receive(byte[] data)
         {
@@ -145,19 +145,19 @@ namespace FTD2XX_NET
     /// </summary>
     public class SimulatedDmxPanel : SimulatedDevice
     {
-        public byte[] Frame;
+        private byte[] frame;
 
         public SimulatedDmxPanel(string serialNumber, string comPort)
             : base(serialNumber, comPort, "Flat Fielder 2")
         {
         }
 
-        public int Level => Frame == null ? -1 : Frame[1];
+        public int Level => frame == null ? -1 : frame[1];
 
         internal override void Receive(byte[] data)
         {
             if (data.Length == 513 && data[0] == 0 && BaudRate == 250000 && DataBits == 8 && StopBits == 2)
-                Frame = data;
+                frame = data;
         }
     }//class
 }//namespace

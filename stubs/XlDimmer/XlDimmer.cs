@@ -34,7 +34,7 @@ namespace XlDimmer
         private readonly int master;
         private readonly int slave;
 
-        public string PortName { get; }
+        private readonly string portName;
 
         /// <summary>The level last set, 0..1000.</summary>
         public int Level { get; private set; }
@@ -43,7 +43,7 @@ namespace XlDimmer
         {
             if (openpty(out master, out slave, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero) != 0)
                 throw new IOException("openpty failed: " + Marshal.GetLastWin32Error());
-            PortName = portName;
+            this.portName = portName;
             File.Delete(portName);
             File.CreateSymbolicLink(portName, Marshal.PtrToStringAnsi(ttyname(slave)));
             new Thread(Serve) { IsBackground = true }.Start();
@@ -89,7 +89,7 @@ namespace XlDimmer
 
         public void Dispose()
         {
-            File.Delete(PortName);
+            File.Delete(portName);
             close(slave);
             close(master);
         }
