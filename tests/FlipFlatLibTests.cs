@@ -28,6 +28,12 @@ namespace FlatFieldTests
 
             Assert.True(lib.ConnectOnPort(0));
             Assert.True(lib.isFFHere());
+
+            // The index is the one the ping search lists, not the raw FTDI order with COM5 in it.
+            Plug(new SimulatedPanel("FF8", "COM8", 99, lib.FT_PROD_DESC));
+            Assert.Equal(FTDI.FT_STATUS.FT_OK, lib.popAADevListUsing(true));
+            Assert.True(lib.ConnectOnPort(1));
+            Assert.Equal("COM8 1", $"{lib.FfComPortName} {lib.DevIndex}");
             lib.Disconnect();
         }
 

@@ -211,9 +211,9 @@ namespace RalvaLix
             FTDI.FT_STATUS ftStatus = new FTDI.FT_STATUS();
             string serialNum = String.Empty;
 
-            // The device list is rebuilt before indexing, so listIndex refers to the freshly
-            // populated AaDevices order.
-            popFTDevList();   // Populate the device list with product serial number
+            // The flat-field search with ping is run before indexing, so listIndex is the DevIndex
+            // that search gives.
+            popAADevListUsing(true);
 
             // An index outside the list leaves flatFielder unchanged and returns false; otherwise
             // the selected device is connected and the result says whether it is.
