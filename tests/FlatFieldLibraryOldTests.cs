@@ -27,8 +27,14 @@ namespace FlatFieldTests
             Assert.True(lib.ConnectOnPort(0));
             Assert.True(lib.Ping());
             Assert.True(lib.Disconnect());
+            Assert.False(lib.Ping());
+
+            // Connecting by port takes the device index from the list that search made.
+            Plug(new SimulatedPanel("FM", "COM6", 19, lib.FT_PROD_DESC));
+            Assert.Equal(FTDI.FT_STATUS.FT_OK, lib.popAADevListUsing(true));
+            Assert.True(lib.ConnectOnPort(1));
             Assert.True(lib.ConnectOnPort("com3"));
-            Assert.Equal("99", lib.ProdIDNum);
+            Assert.Equal("99 0", $"{lib.ProdIDNum} {lib.DevIndex}");
             Assert.True(lib.Ping());
             lib.Disconnect();
         }

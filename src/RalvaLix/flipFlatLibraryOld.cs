@@ -463,6 +463,7 @@ namespace RalvaLix
                     {
                         serialNum = dev.ProdSerialNumber;
                         prodIDNum = dev.AAProdIDNum;
+                        devIndex = dev.DevIndex;
                         ftStatus = FtDevice.OpenBySerialNumber(serialNum);
                         if (ftStatus == FTDI.FT_STATUS.FT_OK)
                             returnStatus = true;
@@ -560,11 +561,11 @@ namespace RalvaLix
         #region langFrmeHlpr
         private bool getResponse(string cmd)
         {
-            bool fRetCd = true;
+            bool fRetCd = false;
             try
             {
                 // A call made while another exchange is in progress returns false at once, without
-                // sending anything.
+                // sending anything. So does a command that cannot be written.
                 if (!busyFlag)
                 {
                     busyFlag = true;
