@@ -158,10 +158,15 @@ namespace Jalrobex.Minotro
                  AaDevices = aaList;
              }
 
-            // An empty result overrides any earlier OK status.
+            // An empty result gives FT_DEVICE_NOT_FOUND; a found device gives OK, whatever the last
+            // entry's status was.
             if (AaDevices.Count==0)
             {
                 ftStatus = FTDI.FT_STATUS.FT_DEVICE_NOT_FOUND;
+            }
+            else
+            {
+                ftStatus = FTDI.FT_STATUS.FT_OK;
             }
 
  

@@ -255,26 +255,31 @@ namespace Jalrobex.Minotro
 
         /// <summary>
         /// Reinitialises the link before every frame. The break pulse marks the start of the frame.
+        /// The lock on the shared handle sends one frame at a time, so the constructor's frame and
+        /// the first brightness write do not interleave.
         /// </summary>
         public void WriteDataOut()
         {
-            InitDMXConnection();
-
-            if (status==FTDI.FT_STATUS.FT_OK)
+            lock (ft_device)
             {
-                status = ft_device.SetBreak(true);
-                status = ft_device.SetBreak(false);
+                InitDMXConnection();
 
-                //Write to the FTDI and see if we wrote the right amount
-                var wr = Write(buffer, buffer.Length);
-                // The sleep keeps frames at least 25 ms apart; a short write waits 26 ms.
-                if (wr != buffer.Length)
+                if (status==FTDI.FT_STATUS.FT_OK)
                 {
-                    System.Threading.Thread.Sleep(26); //poll frequency is 40hz
-                }
-                else
-                {
-                    System.Threading.Thread.Sleep(25); //poll frequency is 40hz
+                    status = ft_device.SetBreak(true);
+                    status = ft_device.SetBreak(false);
+
+                    //Write to the FTDI and see if we wrote the right amount
+                    var wr = Write(buffer, buffer.Length);
+                    // The sleep keeps frames at least 25 ms apart; a short write waits 26 ms.
+                    if (wr != buffer.Length)
+                    {
+                        System.Threading.Thread.Sleep(26); //poll frequency is 40hz
+                    }
+                    else
+                    {
+                        System.Threading.Thread.Sleep(25); //poll frequency is 40hz
+                    }
                 }
             }
         }
