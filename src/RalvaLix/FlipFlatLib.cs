@@ -200,8 +200,7 @@ namespace RalvaLix
 
         public bool Ping()
         {
-            flatFielder.Ping();
-            return true;
+            return flatFielder.Ping();
         }
 
         // List index is 0 based. Index is used for multipul FlipFlat support

@@ -151,8 +151,8 @@ namespace RalvaLix
             {
                 getResponse("V");
                 // The three-character firmware reply gets dots after its first and second
-                // characters. For example "512" becomes "5.1.2". Each call re-reads "V" first, so
-                // the dots are not inserted twice.
+                // characters. For example "512" becomes "5.1.2". fwVersion keeps the plain reply, so
+                // a read whose "V" query fails does not insert the dots twice.
                 if (fwVersion != String.Empty && fwVersion != null)
                 {
                     // This only works for FW version > _500
@@ -160,7 +160,7 @@ namespace RalvaLix
                     StringBuilder strBuilder = new StringBuilder(fwVersion);
                     strBuilder.Insert(1, c, 0, 1);
                     strBuilder.Insert(3, c, 0, 1);
-                    fwVersion = strBuilder.ToString();
+                    return strBuilder.ToString();
                 }
                 return fwVersion;
             }
@@ -338,7 +338,7 @@ namespace RalvaLix
                             if (ftStatus != FTDI.FT_STATUS.FT_OK)
                                 continue;
                             ftStatus = FtDevice.GetCOMPort(out comPort);
-                            if (ftStatus != FTDI.FT_STATUS.FT_OK) continue;
+                            if (ftStatus != FTDI.FT_STATUS.FT_OK) { FtDevice.Close(); continue; }
                             aaDev.ComPort = comPort;
                             // The pause after opening gives the firmware time before the ping is
                             // sent.
@@ -368,6 +368,8 @@ namespace RalvaLix
             }
             if (AaDevices.Count == 0)
                 ftStatus = FTDI.FT_STATUS.FT_DEVICE_NOT_FOUND;
+            else
+                ftStatus = FTDI.FT_STATUS.FT_OK;
             return ftStatus;
         }
 
@@ -476,7 +478,7 @@ namespace RalvaLix
         public bool Disconnect()
         {
             bool fRetCd = true;
-            try { FtDevice.Close(); }
+            try { FtDevice.Close(); serialPort1.Close(); }
             catch (Exception ) { }
             return fRetCd;
         }
@@ -529,9 +531,7 @@ namespace RalvaLix
             if (intValue < 0)
                 intValue = 0;
 
-            getXLResponse("V" + intValue.ToString());
-
-            return true;
+            return getXLResponse("V" + intValue.ToString());
         }
 
         public bool TurnOff_XL()
@@ -938,7 +938,7 @@ namespace RalvaLix
                 { Thread.Sleep(1); }
             rxdDataTimer.Enabled = false;
 
-            // On timeout dACResponse is not refreshed, so the previous reply is parsed again.
+            // On timeout dACResponse is not refreshed and the exchange fails.
             if (!rxdDataTimerTimeoutFlag)
             {                    
                 dACResponse = strbuf.ToString().Substring(0, strbuf.Length - 1);
@@ -948,7 +948,7 @@ namespace RalvaLix
             // The buffer is cleared after every exchange so the next frame starts at index 0.
             strbuf.Remove(0, strbuf.Length);
 
-            fRetCd = parseRxdDACString(dACResponse);    // Set the field values
+            fRetCd = parseRxdDACString(dACResponse) && !rxdDataTimerTimeoutFlag;    // Set the field values
             return fRetCd;
         }
 
@@ -1013,7 +1013,8 @@ namespace RalvaLix
             {
                 serialPort1.PortName = comName;
                 serialPort1.Open();
-                getXLResponse("X");
+                try { getXLResponse("X"); }
+                catch (Exception ) { serialPort1.Close(); throw; }
             }
             catch (Exception exc) { throw exc; }
             
