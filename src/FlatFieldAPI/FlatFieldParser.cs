@@ -140,8 +140,7 @@ namespace FlatFieldAPI
         {
             get
             {
-                var deviceType = DeviceType; 
-                return deviceType switch
+                return DeviceType switch
                 {
                     ProductArray.Flip_Flat or ProductArray.Flip_Mask => true,
                     _ => false,
@@ -153,9 +152,7 @@ namespace FlatFieldAPI
         {
             get
             {
-                ProductArray deviceType = DeviceType;
-
-                return deviceType switch
+                return DeviceType switch
                 {
                     ProductArray.Flat_Man or ProductArray.Flat_Man_L or ProductArray.Flat_Man_XL or ProductArray.Flip_Flat => true,
                     _ => false,
@@ -227,9 +224,7 @@ namespace FlatFieldAPI
         }
         public bool Ping ( )
         {
-            var retStatus = SendAndGetResponse ( "P" ) ;
-
-            return retStatus;
+            return SendAndGetResponse ( "P" ) ;
         }
         public void Resume()
         {

@@ -33,7 +33,7 @@ namespace Jalrobex.Minotro
             }
             else
             {
-                return new LanlezoClassic(device as IDevice);
+                return new LanlezoClassic(device);
             }
         }
 

@@ -247,16 +247,7 @@ namespace Jalrobex.Minotro
             {
                 rxdString = buff;
 
-                var result =  ParseReceivedString(rxdString);
-
-                if (ftStatus!= FTDI.FT_STATUS.FT_OK)
-                {
-                    return false;
-                }
-                else
-                {
-                    return result;
-                }                
+                return ParseReceivedString(rxdString);
             }
         }
 
@@ -270,8 +261,7 @@ namespace Jalrobex.Minotro
                 cmd += "000";
 
             var wrBuf = ">" + cmd + carRet;
-            var cCmd = wrBuf.ToCharArray();
-            var numBytes = cCmd.Length;
+            var numBytes = wrBuf.Length;
             uint numBytesWritten = 0;
 
             // Stops any leftover timer and clears the last reply before a new exchange starts.
@@ -299,7 +289,6 @@ namespace Jalrobex.Minotro
         /// </summary>
         public bool isFFHere()
         {
-            var ftStatus = FTDI.FT_STATUS.FT_OK;
             var retVal = false;
 
             try
@@ -311,7 +300,7 @@ namespace Jalrobex.Minotro
                 throw;
             }
 
-            if ((rxdString != string.Empty) && (rxdString.Substring(0, 2) == "*P") & (ftStatus == FTDI.FT_STATUS.FT_OK))
+            if ((rxdString != string.Empty) && (rxdString.Substring(0, 2) == "*P"))
             {
                 retVal = true;
             }
