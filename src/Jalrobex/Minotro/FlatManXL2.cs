@@ -286,25 +286,16 @@ namespace Jalrobex.Minotro
 
         private int Write(byte[] data, int length)
         {
-            IntPtr ptr = IntPtr.Zero;
             try
             {
-                ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(length);
-                System.Runtime.InteropServices.Marshal.Copy(data, 0, ptr, length);
                 uint written = 0;
-                // The managed array is written directly, so the unmanaged copy is not used. Any
-                // failure returns 0 bytes written.
+                // Any failure returns 0 bytes written.
                 status = ft_device.Write(data, length, ref written);
                 return (int)written;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e);
-            }
-            finally
-            {
-                if (ptr != IntPtr.Zero)
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
             }
             return 0;
         }
