@@ -207,8 +207,6 @@ namespace RalvaLix
         public bool ConnectOnPort(int listIndex)
         {
             bool returnStatus = false;
-            FTDI.FT_STATUS ftStatus = new FTDI.FT_STATUS();
-            string serialNum = String.Empty;
 
             // The flat-field search with ping is run before indexing, so listIndex is the DevIndex
             // that search gives.
@@ -228,10 +226,6 @@ namespace RalvaLix
         // Mandatory parameter is the com port that the FlipFlat is connected on -----------
         public bool ConnectOnPort(string comport)
         {
-            bool returnStatus = false;
-            FTDI.FT_STATUS ftStatus = new FTDI.FT_STATUS();
-            string serialNum = String.Empty;
-
             // Upper-casing first lets "com3" and "3" both normalise to "COM3". Any input that
             // already starts with "C" is left unchanged.
             comport = comport.ToUpper();
