@@ -43,7 +43,7 @@ namespace Jalrobex.Minotro
          /// </summary>
          public static FTDI.FT_STATUS FindFlatFieldDevices (bool ping)
          {
-            string dev;
+            string comPort;
             List<MinotroDevice> aaList = new List<MinotroDevice> ( ) ;
              int devIndex = 0;
  
@@ -76,12 +76,12 @@ namespace Jalrobex.Minotro
                              if ( ftStatus != FTDI.FT_STATUS.FT_OK )
                                  continue;
 
-                             ftStatus = FtDevice.GetCOMPort ( out dev ) ;
+                             ftStatus = FtDevice.GetCOMPort ( out comPort ) ;
 
                              if ( ftStatus != FTDI.FT_STATUS.FT_OK )
                                  continue;
 
-                             flDevice.ComPort = dev;
+                             flDevice.ComPort = comPort;
 
                              // Lets the device settle after opening, before the first command.
                              System.Threading.Thread.Sleep(100);
@@ -123,12 +123,12 @@ namespace Jalrobex.Minotro
                              if (ftStatus != FTDI.FT_STATUS.FT_OK)
                                  continue;
 
-                             ftStatus = FtDevice.GetCOMPort(out dev);
+                             ftStatus = FtDevice.GetCOMPort(out comPort);
 
                              if (ftStatus != FTDI.FT_STATUS.FT_OK)
                                  continue;
 
-                             flDevice.ComPort = dev;
+                             flDevice.ComPort = comPort;
 
                              System.Threading.Thread.Sleep(100);
 
